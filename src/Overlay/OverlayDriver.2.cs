@@ -10,32 +10,12 @@ namespace LiveStatsMod.Overlay
     // control-tip lines rather than spawning its own UI, and survives scene
     // loads via DontDestroyOnLoad. Clears its own lines whenever the local
     // player's quick menu is open.
-    internal class OverlayDriver : MonoBehaviour
+    internal partial class OverlayDriver : MonoBehaviour
     {
         // Extra line cloned from controlTipLines[3] and placed one line
         // further down, for the held shotgun's safety status. Created lazily,
         // once, so it keeps that line's RectTransform/TMP settings.
         private TextMeshProUGUI _safetyLine;
-
-        private void Awake()
-        {
-            // Keeps this driver alive across scene loads, so it is only created once.
-            UnityEngine.Object.DontDestroyOnLoad(gameObject);
-        }
-
-        private void Update()
-        {
-            // Any exception is logged and the frame skipped, so one bad frame does not stop later
-            // updates.
-            try
-            {
-                Tick();
-            }
-            catch (Exception ex)
-            {
-                Plugin.Log.LogWarning($"Overlay update failed: {ex}");
-            }
-        }
 
         private void Tick()
         {

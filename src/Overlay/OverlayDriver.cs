@@ -1,10 +1,10 @@
+using System;
 using BepInEx.Configuration;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace LiveStatsMod.Overlay
 {
-    internal class OverlayDriver : MonoBehaviour
+    internal partial class OverlayDriver : MonoBehaviour
     {
         private OverlayWindow _window;
 
@@ -23,6 +23,17 @@ namespace LiveStatsMod.Overlay
 
         private void Update()
         {
+            // Any exception is logged and the frame skipped, so one bad frame does not stop later
+            // updates.
+            try
+            {
+                Tick();
+            }
+            catch (Exception ex)
+            {
+                Plugin.Log.LogWarning($"Overlay update failed: {ex}");
+            }
+
             // Update and OnGUI both forward to the same window, so state changes happen per frame
             // and drawing may run several times per frame.
             _window?.Update();
