@@ -1,10 +1,9 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.Loader;
+using BepInEx;
+using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
 using LethalConfig;
@@ -42,37 +41,27 @@ namespace LiveStatsMod.Tests
             _ = Host;
             string global = Path.Combine(World.SaveFolder, World.GlobalFile);
             string before = File.ReadAllText(global);
-            var launch = new SecondLaunch();
-            Assembly stubs = launch.LoadFromAssemblyName(new AssemblyName("Stubs"));
-            Assembly plugin = launch.LoadFromAssemblyName(new AssemblyName("LiveStats"));
-            stubs.GetType("UnityEngine.Application").GetProperty("persistentDataPath").SetValue(null, World.SaveFolder);
-            object manager = Activator.CreateInstance(stubs.GetType("UnityEngine.GameObject"), "BepInEx_Manager", Type.EmptyTypes);
+            var entries = (Plugin.HeartbeatSeconds, Plugin.OverlayEnabled, Plugin.ShowStreamSchedule);
+            int items = LethalConfigManager.Items.Count;
+            new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
+            Chainloader.PluginInfos.Remove("ainavt.lc.lethalconfig");
             TextWriter console = Console.Out;
             var log = new StringWriter();
             Console.SetOut(log);
             try
             {
-                manager.GetType().GetMethod("AddComponent", new[] { typeof(Type) }).Invoke(manager, new object[] { plugin.GetType("LiveStatsMod.Plugin") });
+                new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             }
             finally
             {
                 Console.SetOut(console);
+                Chainloader.PluginInfos["ainavt.lc.lethalconfig"] = new PluginInfo();
+                (Plugin.HeartbeatSeconds, Plugin.OverlayEnabled, Plugin.ShowStreamSchedule) = entries;
             }
 
             Assert.Contains("LiveStats v1.4.5 loaded.", log.ToString());
-            Assert.Empty((IList)stubs.GetType("LethalConfig.LethalConfigManager").GetField("Items").GetValue(null));
+            Assert.Equal(items, LethalConfigManager.Items.Count);
             Assert.Equal(before, File.ReadAllText(global));
-        }
-
-        // Another process's worth of the plug-in and the host's assemblies, with statics of their own.
-        private sealed class SecondLaunch : AssemblyLoadContext
-        {
-            protected override Assembly Load(AssemblyName name)
-            {
-                return name.Name == "Stubs" || name.Name == "LiveStats"
-                    ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"))
-                    : null;
-            }
         }
 
         [Fact]
