@@ -170,7 +170,7 @@ namespace LiveStatsHost
                     Thread.Sleep(TimeSpan.FromSeconds(seconds));
                     break;
                 default:
-                    Type(line.Trim());
+                    TypeAtTerminal(line.Trim());
                     break;
             }
 
@@ -276,7 +276,7 @@ namespace LiveStatsHost
         }
 
         // Typed at the terminal: appended to the screen, then the game parses what was added.
-        private void Type(string text)
+        private void TypeAtTerminal(string text)
         {
             Terminal.screenText.text += "\n" + text;
             Terminal.textAdded = text.Length;

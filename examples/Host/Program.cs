@@ -23,7 +23,7 @@ while ((line = Console.ReadLine()) != null)
     {
         Console.Write(host.Run(line));
     }
-    catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException || e is InvalidOperationException)
+    catch (Exception e)
     {
         Console.WriteLine("(that line could not be played: " + e.Message + ")");
     }

@@ -45,21 +45,11 @@ namespace LiveStatsMod.Tests
             int items = LethalConfigManager.Items.Count;
             new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
             Chainloader.PluginInfos.Remove("ainavt.lc.lethalconfig");
-            TextWriter console = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try
-            {
-                new GameObject("BepInEx_Manager").AddComponent<Plugin>();
-            }
-            finally
-            {
-                Console.SetOut(console);
-                Chainloader.PluginInfos["ainavt.lc.lethalconfig"] = new PluginInfo();
-                (Plugin.HeartbeatSeconds, Plugin.OverlayEnabled, Plugin.ShowStreamSchedule) = entries;
-            }
+            string log = World.ConsoleOf(() => new GameObject("BepInEx_Manager").AddComponent<Plugin>());
+            Chainloader.PluginInfos["ainavt.lc.lethalconfig"] = new PluginInfo();
+            (Plugin.HeartbeatSeconds, Plugin.OverlayEnabled, Plugin.ShowStreamSchedule) = entries;
 
-            Assert.Contains("LiveStats v1.4.5 loaded.", log.ToString());
+            Assert.Contains("LiveStats v1.4.5 loaded.", log);
             Assert.Equal(items, LethalConfigManager.Items.Count);
             Assert.Equal(before, File.ReadAllText(global));
         }

@@ -21,18 +21,26 @@ namespace LiveStatsMod.Tests
 
         static World()
         {
+            GameHost host = null;
+            LoadLog = ConsoleOf(() => host = new GameHost(SaveFolder, false, new[] { "Alice", "Bob", "Carol" }));
+            Host = host;
+        }
+
+        // What the action writes to the console, such as the plug-in's log.
+        public static string ConsoleOf(Action action)
+        {
             TextWriter console = Console.Out;
             var log = new StringWriter();
             Console.SetOut(log);
             try
             {
-                Host = new GameHost(SaveFolder, false, new[] { "Alice", "Bob", "Carol" });
+                action();
             }
             finally
             {
                 Console.SetOut(console);
             }
-            LoadLog = log.ToString();
+            return log.ToString();
         }
 
         public static string Run(params string[] lines)
