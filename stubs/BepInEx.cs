@@ -13,16 +13,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.Version = Version;
-        }
+        public BepInPlugin(string GUID, string Name, string Version) => this.Name = Name;
 
-        public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -34,14 +27,7 @@ namespace BepInEx
             SoftDependency = 2,
         }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public class PluginInfo { }
@@ -87,36 +73,23 @@ namespace BepInEx.Configuration
 {
     public sealed class ConfigDefinition
     {
-        public ConfigDefinition(string section, string key)
-        {
-            Section = section;
-            Key = key;
-        }
+        public ConfigDefinition(string section, string key) => Key = key;
 
-        public string Section { get; }
         public string Key { get; }
     }
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigDefinition definition, string description)
-        {
-            Definition = definition;
-            Description = description;
-        }
+        protected ConfigEntryBase(ConfigDefinition definition) => Definition = definition;
 
         public ConfigDefinition Definition { get; }
-        public string Description { get; }
         public abstract Type SettingType { get; }
         public abstract object BoxedValue { get; set; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        internal ConfigEntry(ConfigDefinition definition, T defaultValue, string description) : base(definition, description)
-        {
-            Value = defaultValue;
-        }
+        internal ConfigEntry(ConfigDefinition definition, T defaultValue) : base(definition) => Value = defaultValue;
 
         public T Value { get; set; }
 
@@ -134,7 +107,7 @@ namespace BepInEx.Configuration
     {
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            return new ConfigEntry<T>(new ConfigDefinition(section, key), defaultValue, description);
+            return new ConfigEntry<T>(new ConfigDefinition(section, key), defaultValue);
         }
     }
 }
