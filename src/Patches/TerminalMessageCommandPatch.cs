@@ -38,11 +38,13 @@ namespace LiveStatsMod.Patches
             }
 
             // Checked before the plain "message " prefix, which also matches "message add ..." and
-            // would set the message to "add ...".
-            if (playerInput.Length > AddPrefix.Length &&
-                playerInput.Substring(0, AddPrefix.Length).Equals(AddPrefix, StringComparison.OrdinalIgnoreCase))
+            // would set the message to "add ...". The input was trimmed, so its space is put back to
+            // let a bare "message add" reach the guard below.
+            string addInput = playerInput + " ";
+            if (addInput.Length >= AddPrefix.Length &&
+                addInput.Substring(0, AddPrefix.Length).Equals(AddPrefix, StringComparison.OrdinalIgnoreCase))
             {
-                string addition = playerInput.Substring(AddPrefix.Length).Trim();
+                string addition = addInput.Substring(AddPrefix.Length).Trim();
                 if (string.IsNullOrEmpty(addition))
                     return true; // nothing to add; let the terminal handle the bare command
 

@@ -132,6 +132,10 @@ namespace LiveStatsMod.Tests
         public void TheViewerNoteIsSetAddedToAndClearedOnScreen()
         {
             Assert.Contains("TERM   | Message set: \"Hello\"", World.Run("message Hello"));
+            string bare = World.Run("message add");
+            Assert.Contains("TERM   | (no command matched)", bare);
+            Assert.Contains("SCREEN | Hello", bare);
+            Assert.DoesNotContain("SCREEN | add", bare);
             Assert.Contains("SCREEN | Hello world", World.Run("message add world"));
             string cleared = World.Run("message clear");
             Assert.Contains("TERM   | Message cleared.", cleared);
