@@ -42,14 +42,14 @@ namespace LiveStatsMod.Patches
             // Falls back to a rate of 1 when no round exists, so raw value equals profit.
             float buyingRate = som != null ? som.companyBuyingRate : 1f;
 
-            int raw = RequiredRawScrapValue(target - current, buyingRate);
+            long raw = RequiredRawScrapValue(target - current, buyingRate);
             __result = MakeNode(
                 $"Sell ${raw} worth of scrap to reach {target} credits\n" +
                 $"(Company buying at {Mathf.RoundToInt(buyingRate * 100f)}%).\n");
             return false;
         }
 
-        private static int RequiredRawScrapValue(int neededProfit, float buyingRate)
+        private static long RequiredRawScrapValue(int neededProfit, float buyingRate)
         {
             if (neededProfit <= 0)
                 return 0;
@@ -61,11 +61,12 @@ namespace LiveStatsMod.Patches
 
             // Example: needing 100 at rate 0.3 gives ceil(333.3) = 334. The search starts at 332
             // and steps up to 334, the first value where (int)(v * 0.3) >= 100.
-            int raw = Mathf.CeilToInt(neededProfit / buyingRate);
-            int result = Mathf.Max(0, raw - FloorSafetyBuffer);
-            // Casting to int floors the paid amount, so float rounding in the ceiling estimate
-            // could leave it one credit short; the loop checks the result the same way.
-            while ((int)(result * buyingRate) < neededProfit)
+            // At a rate below 1 the raw value can pass int's range, so it is counted as a long.
+            long raw = (long)Math.Ceiling(neededProfit / buyingRate);
+            long result = Math.Max(0L, raw - FloorSafetyBuffer);
+            // Casting to a whole number floors the paid amount, so float rounding in the ceiling
+            // estimate could leave it one credit short; the loop checks the result the same way.
+            while ((long)(result * buyingRate) < neededProfit)
             {
                 result++;
             }

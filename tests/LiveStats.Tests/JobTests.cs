@@ -198,9 +198,11 @@ namespace LiveStatsMod.Tests
         {
             Host.Round.companyBuyingRate = 0.3f;
             string reply = World.Run("sellinfo " + (Host.Terminal.groupCredits + 100));
+            string large = World.Run("sellinfo 1000000000");
             Host.Round.companyBuyingRate = 1f;
             Assert.Contains("TERM   | Sell $334 worth of scrap", reply);
             Assert.Contains("(Company buying at 30%).", reply);
+            Assert.Contains("TERM   | Sell $3333333", large);
         }
 
         [Fact]
