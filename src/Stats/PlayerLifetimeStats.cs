@@ -275,21 +275,25 @@ namespace LiveStatsMod.Stats
         }
 
         /// <summary>
-        /// The name match ignores case, but the key deletion uses the name exactly as given. Stored
-        /// keys under a different casing stay behind. Returns false when no name matched.
+        /// The name match ignores case, and the keys are deleted under each stored name that
+        /// matched, in its own casing. Returns false when no name matched.
         /// </summary>
         public static bool RemovePlayer(string username)
         {
             List<string> list = GetKnownPlayers();
-            if (list.RemoveAll((string n) => string.Equals(n, username, StringComparison.OrdinalIgnoreCase)) == 0)
+            List<string> removed = list.FindAll((string n) => string.Equals(n, username, StringComparison.OrdinalIgnoreCase));
+            if (list.RemoveAll(removed.Contains) == 0)
             {
                 return false;
             }
 
             string[] allSuffixes = AllSuffixes;
-            foreach (string suffix in allSuffixes)
+            foreach (string name in removed)
             {
-                ES3.DeleteKey(Key(username, suffix), GlobalFile);
+                foreach (string suffix in allSuffixes)
+                {
+                    ES3.DeleteKey(Key(name, suffix), GlobalFile);
+                }
             }
 
             ES3.Save(KnownPlayersKey, list, GlobalFile);

@@ -89,6 +89,16 @@ namespace LiveStatsMod.Tests
         }
 
         [Fact]
+        public void RemovingAPlayerByNameInAnotherCaseDeletesTheRecordsUnderTheStoredName()
+        {
+            _ = Host;
+            PlayerLifetimeStats.RecordDeath("Erin", "Landmine", null, null);
+            Assert.True(PlayerLifetimeStats.RemovePlayer("erin"));
+            Assert.DoesNotContain("Erin", PlayerLifetimeStats.GetKnownPlayers());
+            Assert.False(ES3.KeyExists("LCLiveStatsTracker_P_Erin_TotalDeaths", World.GlobalFile));
+        }
+
+        [Fact]
         public void AClientResetsTheRunScopedValuesAndTheHostReloadsThemFromTheSave()
         {
             World.Run("land Titan", "die 2 Gravity", "endday 120");
