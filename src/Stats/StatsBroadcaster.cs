@@ -26,7 +26,7 @@ namespace LiveStatsMod.Stats
                 return null;
             }
 
-            if (!(GameNetworkManager.Instance != null))
+            if (GameNetworkManager.Instance == null)
             {
                 return null;
             }
@@ -45,8 +45,8 @@ namespace LiveStatsMod.Stats
                 return LiveStats.ScavengeDaysCompleted + 1;
             }
 
-            StartOfRound instance = StartOfRound.Instance;
-            return ((instance != null && instance.gameStats != null) ? instance.gameStats.daysSpent : 0) + 1;
+            StartOfRound playersManager = StartOfRound.Instance;
+            return (playersManager != null && playersManager.gameStats != null ? playersManager.gameStats.daysSpent : 0) + 1;
         }
 
         /// <summary>
@@ -56,107 +56,105 @@ namespace LiveStatsMod.Stats
         {
             try
             {
-				UpdateLiveStats();
+                UpdateLiveStats();
             }
-            catch (Exception arg)
+            catch (Exception ex)
             {
-                Plugin.Log.LogWarning($"Failed to update live stats: {arg}");
+                Plugin.Log.LogWarning($"Failed to update live stats: {ex}");
             }
         }
 
         private static void UpdateLiveStats()
         {
-            StartOfRound instance = StartOfRound.Instance;
-            TimeOfDay instance2 = TimeOfDay.Instance;
-            bool flag = NetworkManager.Singleton != null && NetworkManager.Singleton.IsListening;
+            StartOfRound playersManager = StartOfRound.Instance;
+            TimeOfDay timeOfDay = TimeOfDay.Instance;
+            bool inSession = NetworkManager.Singleton != null && NetworkManager.Singleton.IsListening;
             // Entering a network session from outside one resets the session figures once.
             // WasInSaveFile must be updated after this check.
-            if (flag && !LiveStats.WasInSaveFile)
+            if (inSession && !LiveStats.WasInSaveFile)
             {
                 LiveStats.ResetForNewSession();
             }
 
-            LiveStats.WasInSaveFile = flag;
-            LiveStats.InSaveFile = flag;
-            if (flag)
+            LiveStats.WasInSaveFile = inSession;
+            LiveStats.InSaveFile = inSession;
+            if (inSession)
             {
                 if (NetworkManager.Singleton.IsHost)
                 {
-                    string text = ((GameNetworkManager.Instance != null) ? GameNetworkManager.Instance.currentSaveFileName : null);
+                    string saveFileName = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.currentSaveFileName : null;
                     // Loads per-save values only when the save name changes, not on every refresh.
-                    if (!string.IsNullOrEmpty(text) && LiveStats.PersistedValuesLoadedForSave != text)
+                    if (!string.IsNullOrEmpty(saveFileName) && LiveStats.PersistedValuesLoadedForSave != saveFileName)
                     {
-                        LiveStats.LoadPersistedAverage(text);
-                        LiveStats.LoadPersistedScavengeDays(text);
-                        LiveStats.LoadPersistedRunMoonSeconds(text);
-                        LiveStats.LoadPersistedDowntime(text);
-						LiveStats.LoadPersistedCrewDeaths(text);
-                        LiveStats.PersistedValuesLoadedForSave = text;
+                        LiveStats.LoadPersistedAverage(saveFileName);
+                        LiveStats.LoadPersistedScavengeDays(saveFileName);
+                        LiveStats.LoadPersistedRunMoonSeconds(saveFileName);
+                        LiveStats.LoadPersistedDowntime(saveFileName);
+                        LiveStats.LoadPersistedCrewDeaths(saveFileName);
+                        LiveStats.PersistedValuesLoadedForSave = saveFileName;
                     }
                 }
-                else if (LiveStats.PersistedValuesLoadedForSave != "__client_session__")
+                else if (LiveStats.PersistedValuesLoadedForSave != ClientSessionMarker)
                 {
                     LiveStats.ResetRunScopedStatsInMemory();
-                    LiveStats.PersistedValuesLoadedForSave = "__client_session__";
+                    LiveStats.PersistedValuesLoadedForSave = ClientSessionMarker;
                 }
             }
 
-            if (flag && instance != null)
+            if (inSession && playersManager != null)
             {
-                LiveStats.Seed = instance.randomMapSeed;
-                LiveStats.MoonName = ((instance.currentLevel != null) ? instance.currentLevel.PlanetName : "");
+                LiveStats.Seed = playersManager.randomMapSeed;
+                LiveStats.MoonName = playersManager.currentLevel != null ? playersManager.currentLevel.PlanetName : "";
                 LiveStats.DayNumber = CurrentDayNumber();
-                if (instance.allPlayerScripts != null)
+                if (playersManager.allPlayerScripts != null)
                 {
-                    PlayerControllerB[] allPlayerScripts = instance.allPlayerScripts;
-                    foreach (PlayerControllerB playerControllerB in allPlayerScripts)
+                    foreach (PlayerControllerB player in playersManager.allPlayerScripts)
                     {
                         // Players already tracked keep being updated even after they stop being
                         // controlled, so disconnected or dead crew stay in the list.
-                        if (!(playerControllerB == null) && (LiveStats.Players.ContainsKey(playerControllerB.playerClientId) || playerControllerB.isPlayerControlled || playerControllerB.isPlayerDead || playerControllerB.disconnectedMidGame))
+                        if (player != null && (LiveStats.Players.ContainsKey(player.playerClientId) || player.isPlayerControlled || player.isPlayerDead || player.disconnectedMidGame))
                         {
-                            PlayerStats orAdd = LiveStats.Players.GetOrAdd(playerControllerB.playerClientId, (ulong _) => new PlayerStats
+                            PlayerStats playerStats = LiveStats.Players.GetOrAdd(player.playerClientId, _ => new PlayerStats
                             {
-                                Name = playerControllerB.playerUsername,
-								DeathCount = LiveStats.GetPersistedDeathCount(playerControllerB.playerUsername)
+                                Name = player.playerUsername,
+                                DeathCount = LiveStats.GetPersistedDeathCount(player.playerUsername)
                             });
-                            orAdd.Name = playerControllerB.playerUsername;
-                            orAdd.Alive = !playerControllerB.isPlayerDead;
-                            bool flag2 = instance.ClientPlayerList != null && instance.ClientPlayerList.ContainsKey(playerControllerB.actualClientId);
+                            playerStats.Name = player.playerUsername;
+                            playerStats.Alive = !player.isPlayerDead;
+                            bool inClientList = playersManager.ClientPlayerList != null && playersManager.ClientPlayerList.ContainsKey(player.actualClientId);
                             // A player missing from ClientPlayerList is shown as disconnected,
                             // even without the mid-game flag.
-                            orAdd.Disconnected = playerControllerB.disconnectedMidGame || !flag2;
+                            playerStats.Disconnected = player.disconnectedMidGame || !inClientList;
                         }
                     }
                 }
             }
 
-            if (flag && instance2 != null)
+            if (inSession && timeOfDay != null)
             {
-                LiveStats.Weather = instance2.currentLevelWeather.ToString();
-                LiveStats.ProfitQuota = instance2.profitQuota;
-                LiveStats.QuotaFulfilled = instance2.quotaFulfilled;
-                LiveStats.TimeUntilDeadline = instance2.timeUntilDeadline;
-                LiveStats.DaysUntilDeadline = instance2.daysUntilDeadline;
-                LiveStats.QuotaNumber = instance2.timesFulfilledQuota + 1;
-                bool currentDayTimeStarted = instance2.currentDayTimeStarted;
+                LiveStats.Weather = timeOfDay.currentLevelWeather.ToString();
+                LiveStats.ProfitQuota = timeOfDay.profitQuota;
+                LiveStats.QuotaFulfilled = timeOfDay.quotaFulfilled;
+                LiveStats.TimeUntilDeadline = timeOfDay.timeUntilDeadline;
+                LiveStats.DaysUntilDeadline = timeOfDay.daysUntilDeadline;
+                LiveStats.QuotaNumber = timeOfDay.timesFulfilledQuota + 1;
+                bool currentDayTimeStarted = timeOfDay.currentDayTimeStarted;
                 // The landing edge stamps the arrival time. The leaving edge credits the elapsed
                 // time to every present player, including dead ones.
                 if (currentDayTimeStarted && !LiveStats.IsLanded)
                 {
-                    LiveStats.MoonArrivedAt = new DateTime?(DateTime.UtcNow);
+                    LiveStats.MoonArrivedAt = DateTime.UtcNow;
                 }
                 else if (!currentDayTimeStarted && LiveStats.IsLanded && LiveStats.MoonArrivedAt.HasValue)
                 {
                     double totalSeconds = (DateTime.UtcNow - LiveStats.MoonArrivedAt.Value).TotalSeconds;
-                    if (instance != null && instance.allPlayerScripts != null)
+                    if (playersManager != null && playersManager.allPlayerScripts != null)
                     {
-						PlayerControllerB[] allPlayerScripts2 = instance.allPlayerScripts;
-                        foreach (PlayerControllerB playerControllerB2 in allPlayerScripts2)
+                        foreach (PlayerControllerB player in playersManager.allPlayerScripts)
                         {
-                            if (!(playerControllerB2 == null) && !playerControllerB2.disconnectedMidGame && (playerControllerB2.isPlayerControlled || playerControllerB2.isPlayerDead))
+                            if (player != null && !player.disconnectedMidGame && (player.isPlayerControlled || player.isPlayerDead))
                             {
-                                PlayerLifetimeStats.RecordMoonTime(playerControllerB2.playerUsername, totalSeconds);
+                                PlayerLifetimeStats.RecordMoonTime(player.playerUsername, totalSeconds);
                             }
                         }
                     }
@@ -167,61 +165,58 @@ namespace LiveStatsMod.Stats
                 LiveStats.IsLanded = currentDayTimeStarted;
                 // Counts time on a moon that spawns no enemies or scrap, with the ship doors
                 // enabled, as run time even before the day clock starts.
-                bool flag3 = !currentDayTimeStarted && instance != null && instance.currentLevel != null && !instance.currentLevel.spawnEnemiesAndScrap && instance.shipDoorsEnabled;
-                bool flag4 = currentDayTimeStarted || flag3;
-                if (flag4 && !LiveStats.CurrentRunSegmentActive)
+                bool onScrapFreeMoon = !currentDayTimeStarted && playersManager != null && playersManager.currentLevel != null && !playersManager.currentLevel.spawnEnemiesAndScrap && playersManager.shipDoorsEnabled;
+                bool inRunSegment = currentDayTimeStarted || onScrapFreeMoon;
+                if (inRunSegment && !LiveStats.CurrentRunSegmentActive)
                 {
-                    LiveStats.CurrentRunSegmentStartedAt = new DateTime?(DateTime.UtcNow);
+                    LiveStats.CurrentRunSegmentStartedAt = DateTime.UtcNow;
                 }
-                else if (!flag4 && LiveStats.CurrentRunSegmentActive && LiveStats.CurrentRunSegmentStartedAt.HasValue)
+                else if (!inRunSegment && LiveStats.CurrentRunSegmentActive && LiveStats.CurrentRunSegmentStartedAt.HasValue)
                 {
                     // Each closed segment is added to the run total and persisted at once for the
                     // host. A segment still open when the session ends is not added.
-                    double num = (DateTime.UtcNow - LiveStats.CurrentRunSegmentStartedAt.Value).TotalSeconds;
-                    LiveStats.CurrentRunMoonSeconds += num;
-                    string persistenceSaveFileName = GetPersistenceSaveFileName();
-                    if (!string.IsNullOrEmpty(persistenceSaveFileName))
+                    LiveStats.CurrentRunMoonSeconds += (DateTime.UtcNow - LiveStats.CurrentRunSegmentStartedAt.Value).TotalSeconds;
+                    string saveFileName = GetPersistenceSaveFileName();
+                    if (!string.IsNullOrEmpty(saveFileName))
                     {
-                        ES3.Save("LCLiveStatsTracker_RunMoonSeconds", LiveStats.CurrentRunMoonSeconds, persistenceSaveFileName);
+                        ES3.Save("LCLiveStatsTracker_RunMoonSeconds", LiveStats.CurrentRunMoonSeconds, saveFileName);
                     }
-
                 }
 
-                LiveStats.CurrentRunSegmentActive = flag4;
+                LiveStats.CurrentRunSegmentActive = inRunSegment;
                 // Downtime is exactly the complement of the run-segment condition, so each moment
                 // falls into one of the two totals.
-                bool flag5 = !currentDayTimeStarted && !flag3;
-                if (flag5 && !LiveStats.DowntimeActive)
+                bool inDowntime = !currentDayTimeStarted && !onScrapFreeMoon;
+                if (inDowntime && !LiveStats.DowntimeActive)
                 {
-                    LiveStats.DowntimeSegmentStartedAt = new DateTime?(DateTime.UtcNow);
+                    LiveStats.DowntimeSegmentStartedAt = DateTime.UtcNow;
                 }
-                else if (!flag5 && LiveStats.DowntimeActive && LiveStats.DowntimeSegmentStartedAt.HasValue)
+                else if (!inDowntime && LiveStats.DowntimeActive && LiveStats.DowntimeSegmentStartedAt.HasValue)
                 {
-                    double num2 = (DateTime.UtcNow - LiveStats.DowntimeSegmentStartedAt.Value).TotalSeconds;
-                    LiveStats.CurrentRunDowntimeSeconds += num2;
-                    string persistenceSaveFileName2 = GetPersistenceSaveFileName();
-                    if (!string.IsNullOrEmpty(persistenceSaveFileName2))
+                    LiveStats.CurrentRunDowntimeSeconds += (DateTime.UtcNow - LiveStats.DowntimeSegmentStartedAt.Value).TotalSeconds;
+                    string saveFileName = GetPersistenceSaveFileName();
+                    if (!string.IsNullOrEmpty(saveFileName))
                     {
-                        ES3.Save("LCLiveStatsTracker_RunDowntimeSeconds", LiveStats.CurrentRunDowntimeSeconds, persistenceSaveFileName2);
+                        ES3.Save("LCLiveStatsTracker_RunDowntimeSeconds", LiveStats.CurrentRunDowntimeSeconds, saveFileName);
                     }
                 }
 
-                LiveStats.DowntimeActive = flag5;
+                LiveStats.DowntimeActive = inDowntime;
             }
             else
             {
                 LiveStats.IsLanded = false;
             }
 
-            if (flag && instance != null)
+            if (inSession && playersManager != null)
             {
-                LiveStats.ScrapValueOnShip = instance.GetValueOfAllScrap(true, false);
-                LiveStats.ScrapValueCollected = ((instance.gameStats != null) ? instance.gameStats.scrapValueCollected : 0);
+                LiveStats.ScrapValueOnShip = playersManager.GetValueOfAllScrap(true, false);
+                LiveStats.ScrapValueCollected = playersManager.gameStats != null ? playersManager.gameStats.scrapValueCollected : 0;
 
-				// Called on every refresh. RecordShipLoot saves only when a bucket's record is
-				// beaten.
-				PlayerLifetimeStats.RecordShipLoot(LiveStats.ScrapValueOnShip, LiveStats.ActiveCrewCount());
-			}
+                // Called on every refresh. RecordShipLoot saves only when a bucket's record is
+                // beaten.
+                PlayerLifetimeStats.RecordShipLoot(LiveStats.ScrapValueOnShip, LiveStats.ActiveCrewCount());
+            }
         }
     }
 }
