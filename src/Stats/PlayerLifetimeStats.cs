@@ -94,11 +94,11 @@ namespace LiveStatsMod.Stats
             if (survived)
             {
                 ES3.Save(Key(username, "DaysSurvived"), ES3.Load<int>(Key(username, "DaysSurvived"), GlobalFile, 0) + 1, GlobalFile);
-                int num = ES3.Load<int>(Key(username, "CurrentStreak"), GlobalFile, 0) + 1;
-                ES3.Save(Key(username, "CurrentStreak"), num, GlobalFile);
-                if (num > ES3.Load<int>(Key(username, "MaxStreak"), GlobalFile, 0))
+                int currentStreak = ES3.Load<int>(Key(username, "CurrentStreak"), GlobalFile, 0) + 1;
+                ES3.Save(Key(username, "CurrentStreak"), currentStreak, GlobalFile);
+                if (currentStreak > ES3.Load<int>(Key(username, "MaxStreak"), GlobalFile, 0))
                 {
-                    ES3.Save(Key(username, "MaxStreak"), num, GlobalFile);
+                    ES3.Save(Key(username, "MaxStreak"), currentStreak, GlobalFile);
                 }
             }
             else
@@ -146,9 +146,9 @@ namespace LiveStatsMod.Stats
             // the favorite and least favorite moon in BuildProfileText.
             if (countsForMoon && !string.IsNullOrEmpty(moonName))
             {
-                Dictionary<string, int> dictionary = ES3.Load(Key(username, "MoonVisits"), GlobalFile, new Dictionary<string, int>());
-                dictionary[moonName] = ((!dictionary.TryGetValue(moonName, out var value)) ? 1 : (value + 1));
-                ES3.Save(Key(username, "MoonVisits"), dictionary, GlobalFile);
+                Dictionary<string, int> moonVisits = ES3.Load(Key(username, "MoonVisits"), GlobalFile, new Dictionary<string, int>());
+                moonVisits[moonName] = moonVisits.TryGetValue(moonName, out var visits) ? visits + 1 : 1;
+                ES3.Save(Key(username, "MoonVisits"), moonVisits, GlobalFile);
             }
         }
 
@@ -164,8 +164,8 @@ namespace LiveStatsMod.Stats
             }
 
             RememberPlayer(username);
-            double num = ES3.Load<double>(Key(username, "TotalMoonTimeSeconds"), GlobalFile, 0.0) + elapsedSeconds;
-            ES3.Save(Key(username, "TotalMoonTimeSeconds"), num, GlobalFile);
+            double totalSeconds = ES3.Load<double>(Key(username, "TotalMoonTimeSeconds"), GlobalFile, 0.0) + elapsedSeconds;
+            ES3.Save(Key(username, "TotalMoonTimeSeconds"), totalSeconds, GlobalFile);
         }
 
         /// <summary>
@@ -181,29 +181,29 @@ namespace LiveStatsMod.Stats
 
             RememberPlayer(username);
             ES3.Save(Key(username, "TotalDeaths"), ES3.Load<int>(Key(username, "TotalDeaths"), GlobalFile, 0) + 1, GlobalFile);
-            Dictionary<string, int> dictionary = ES3.Load(Key(username, "DeathCauses"), GlobalFile, new Dictionary<string, int>());
-            dictionary[cause] = ((!dictionary.TryGetValue(cause, out var value)) ? 1 : (value + 1));
-            ES3.Save(Key(username, "DeathCauses"), dictionary, GlobalFile);
+            Dictionary<string, int> deathCauses = ES3.Load(Key(username, "DeathCauses"), GlobalFile, new Dictionary<string, int>());
+            deathCauses[cause] = deathCauses.TryGetValue(cause, out var causeCount) ? causeCount + 1 : 1;
+            ES3.Save(Key(username, "DeathCauses"), deathCauses, GlobalFile);
             if (!string.IsNullOrEmpty(moonName))
             {
-                Dictionary<string, int> dictionary2 = ES3.Load(Key(username, "DeathMoons"), GlobalFile, new Dictionary<string, int>());
-                dictionary2[moonName] = ((!dictionary2.TryGetValue(moonName, out var value2)) ? 1 : (value2 + 1));
-                ES3.Save(Key(username, "DeathMoons"), dictionary2, GlobalFile);
+                Dictionary<string, int> deathMoons = ES3.Load(Key(username, "DeathMoons"), GlobalFile, new Dictionary<string, int>());
+                deathMoons[moonName] = deathMoons.TryGetValue(moonName, out var moonCount) ? moonCount + 1 : 1;
+                ES3.Save(Key(username, "DeathMoons"), deathMoons, GlobalFile);
             }
 
             if (!string.IsNullOrEmpty(killedBy))
             {
-                Dictionary<string, int> dictionary3 = ES3.Load(Key(username, "EnemyKills"), GlobalFile, new Dictionary<string, int>());
-                dictionary3[killedBy] = ((!dictionary3.TryGetValue(killedBy, out var value3)) ? 1 : (value3 + 1));
-                ES3.Save(Key(username, "EnemyKills"), dictionary3, GlobalFile);
+                Dictionary<string, int> enemyKills = ES3.Load(Key(username, "EnemyKills"), GlobalFile, new Dictionary<string, int>());
+                enemyKills[killedBy] = enemyKills.TryGetValue(killedBy, out var killCount) ? killCount + 1 : 1;
+                ES3.Save(Key(username, "EnemyKills"), enemyKills, GlobalFile);
             }
 
             // DeathReasons prefers the killer over the cause. This gives one list that merges
             // enemy kills with environmental causes, for example "Landmine: 3".
-            string text = ((!string.IsNullOrEmpty(killedBy)) ? killedBy : cause);
-            Dictionary<string, int> dictionary4 = ES3.Load(Key(username, "DeathReasons"), GlobalFile, new Dictionary<string, int>());
-            dictionary4[text] = ((!dictionary4.TryGetValue(text, out var value4)) ? 1 : (value4 + 1));
-            ES3.Save(Key(username, "DeathReasons"), dictionary4, GlobalFile);
+            string reason = !string.IsNullOrEmpty(killedBy) ? killedBy : cause;
+            Dictionary<string, int> deathReasons = ES3.Load(Key(username, "DeathReasons"), GlobalFile, new Dictionary<string, int>());
+            deathReasons[reason] = deathReasons.TryGetValue(reason, out var reasonCount) ? reasonCount + 1 : 1;
+            ES3.Save(Key(username, "DeathReasons"), deathReasons, GlobalFile);
         }
 
         /// <summary>
@@ -233,12 +233,12 @@ namespace LiveStatsMod.Stats
                 return;
             }
 
-            string key = PartySizeBucket(crewCount);
-            Dictionary<string, int> dictionary = ES3.Load(HighestShipLootByPartySizeKey, GlobalFile, new Dictionary<string, int>());
-            if (!dictionary.TryGetValue(key, out var value) || currentShipLoot > value)
+            string bucket = PartySizeBucket(crewCount);
+            Dictionary<string, int> records = ES3.Load(HighestShipLootByPartySizeKey, GlobalFile, new Dictionary<string, int>());
+            if (!records.TryGetValue(bucket, out var record) || currentShipLoot > record)
             {
-                dictionary[key] = currentShipLoot;
-                ES3.Save(HighestShipLootByPartySizeKey, dictionary, GlobalFile);
+                records[bucket] = currentShipLoot;
+                ES3.Save(HighestShipLootByPartySizeKey, records, GlobalFile);
             }
         }
 
@@ -249,7 +249,7 @@ namespace LiveStatsMod.Stats
         public static string BuildShipLootText(int currentShipLoot)
         {
             Dictionary<string, int> records = ES3.Load(HighestShipLootByPartySizeKey, GlobalFile, new Dictionary<string, int>());
-            Func<string, int> func = delegate (string bucket)
+            Func<string, int> recordFor = delegate (string bucket)
             {
                 if (!records.TryGetValue(bucket, out var value))
                 {
@@ -262,10 +262,10 @@ namespace LiveStatsMod.Stats
             stringBuilder.AppendLine("SHIP LOOT");
             stringBuilder.AppendLine();
             stringBuilder.AppendLine($"Current: ${currentShipLoot}");
-            stringBuilder.AppendLine($"Solo Max: ${func("Solo")}");
-            stringBuilder.AppendLine($"Duo Max: ${func("Duo")}");
-            stringBuilder.AppendLine($"Trio Max: ${func("Trio")}");
-            stringBuilder.AppendLine($"Squad Max: ${func("Squad")}");
+            stringBuilder.AppendLine($"Solo Max: ${recordFor("Solo")}");
+            stringBuilder.AppendLine($"Duo Max: ${recordFor("Duo")}");
+            stringBuilder.AppendLine($"Trio Max: ${recordFor("Trio")}");
+            stringBuilder.AppendLine($"Squad Max: ${recordFor("Squad")}");
             return stringBuilder.ToString();
         }
 
@@ -281,16 +281,15 @@ namespace LiveStatsMod.Stats
         public static bool RemovePlayer(string username)
         {
             List<string> list = GetKnownPlayers();
-            List<string> removed = list.FindAll((string n) => string.Equals(n, username, StringComparison.OrdinalIgnoreCase));
+            List<string> removed = list.FindAll(n => string.Equals(n, username, StringComparison.OrdinalIgnoreCase));
             if (list.RemoveAll(removed.Contains) == 0)
             {
                 return false;
             }
 
-            string[] allSuffixes = AllSuffixes;
             foreach (string name in removed)
             {
-                foreach (string suffix in allSuffixes)
+                foreach (string suffix in AllSuffixes)
                 {
                     ES3.DeleteKey(Key(name, suffix), GlobalFile);
                 }
@@ -373,15 +372,15 @@ namespace LiveStatsMod.Stats
         /// </summary>
         private static void RenameDictionaryKey(string key, string oldName, string newName)
         {
-            Dictionary<string, int> dictionary = ES3.Load(key, GlobalFile, new Dictionary<string, int>());
-            if (!dictionary.TryGetValue(oldName, out var value))
+            Dictionary<string, int> counts = ES3.Load(key, GlobalFile, new Dictionary<string, int>());
+            if (!counts.TryGetValue(oldName, out var oldCount))
             {
                 return;
             }
 
-            dictionary.Remove(oldName);
-            dictionary[newName] = ((!dictionary.TryGetValue(newName, out var value2)) ? value : (value2 + value));
-            ES3.Save(key, dictionary, GlobalFile);
+            counts.Remove(oldName);
+            counts[newName] = counts.TryGetValue(newName, out var newCount) ? newCount + oldCount : oldCount;
+            ES3.Save(key, counts, GlobalFile);
         }
 
         public static void ResetSoloScrapIsSoloFixOnce()
@@ -402,44 +401,44 @@ namespace LiveStatsMod.Stats
 
         public static string BuildProfileText(string username)
         {
-            int num = ES3.Load<int>(Key(username, "DaysSurvived"), GlobalFile, 0);
-            int num2 = ES3.Load<int>(Key(username, "MaxStreak"), GlobalFile, 0);
-            int num3 = ES3.Load<int>(Key(username, "HighestQuota"), GlobalFile, 0);
-            int num4 = ES3.Load<int>(Key(username, "TotalDeaths"), GlobalFile, 0);
-            int num5 = ES3.Load<int>(Key(username, "TotalScrapCollected"), GlobalFile, 0);
-            int num6 = ES3.Load<int>(Key(username, "SoloScrapSum"), GlobalFile, 0);
-            int num7 = ES3.Load<int>(Key(username, "SoloScrapDayCount"), GlobalFile, 0);
-            int num8 = ES3.Load<int>(Key(username, "TotalSteps"), GlobalFile, 0);
-            int num9 = ES3.Load<int>(Key(username, "TotalJumps"), GlobalFile, 0);
-            int num10 = ES3.Load<int>(Key(username, "TotalDamageTaken"), GlobalFile, 0);
-            double num11 = ES3.Load<double>(Key(username, "TotalMoonTimeSeconds"), GlobalFile, 0.0);
-            Dictionary<string, int> dictionary = ES3.Load(Key(username, "MoonVisits"), GlobalFile, new Dictionary<string, int>());
-            Dictionary<string, int> dictionary2 = ES3.Load(Key(username, "DeathMoons"), GlobalFile, new Dictionary<string, int>());
-            Dictionary<string, int> dictionary3 = ES3.Load(Key(username, "EnemyKills"), GlobalFile, new Dictionary<string, int>());
+            int daysSurvived = ES3.Load<int>(Key(username, "DaysSurvived"), GlobalFile, 0);
+            int maxStreak = ES3.Load<int>(Key(username, "MaxStreak"), GlobalFile, 0);
+            int highestQuota = ES3.Load<int>(Key(username, "HighestQuota"), GlobalFile, 0);
+            int totalDeaths = ES3.Load<int>(Key(username, "TotalDeaths"), GlobalFile, 0);
+            int totalScrapCollected = ES3.Load<int>(Key(username, "TotalScrapCollected"), GlobalFile, 0);
+            int soloScrapSum = ES3.Load<int>(Key(username, "SoloScrapSum"), GlobalFile, 0);
+            int soloScrapDayCount = ES3.Load<int>(Key(username, "SoloScrapDayCount"), GlobalFile, 0);
+            int totalSteps = ES3.Load<int>(Key(username, "TotalSteps"), GlobalFile, 0);
+            int totalJumps = ES3.Load<int>(Key(username, "TotalJumps"), GlobalFile, 0);
+            int totalDamageTaken = ES3.Load<int>(Key(username, "TotalDamageTaken"), GlobalFile, 0);
+            double moonTimeSeconds = ES3.Load<double>(Key(username, "TotalMoonTimeSeconds"), GlobalFile, 0.0);
+            Dictionary<string, int> moonVisits = ES3.Load(Key(username, "MoonVisits"), GlobalFile, new Dictionary<string, int>());
+            Dictionary<string, int> deathMoons = ES3.Load(Key(username, "DeathMoons"), GlobalFile, new Dictionary<string, int>());
+            Dictionary<string, int> enemyKills = ES3.Load(Key(username, "EnemyKills"), GlobalFile, new Dictionary<string, int>());
             // Integer division truncates the average. With no solo days it shows 0 instead of
             // dividing by zero.
-            int num12 = ((num7 > 0) ? (num6 / num7) : 0);
+            int soloDailyAverage = soloScrapDayCount > 0 ? soloScrapSum / soloScrapDayCount : 0;
             // On a tie in counts, OrderByDescending is stable, so the entry enumerated first wins.
             // An empty dictionary shows "-".
-            string value = ((dictionary.Count > 0) ? dictionary.OrderByDescending<KeyValuePair<string, int>, int>((KeyValuePair<string, int> kv) => kv.Value).First().Key : "-");
-            string value2 = ((dictionary2.Count > 0) ? dictionary2.OrderByDescending<KeyValuePair<string, int>, int>((KeyValuePair<string, int> kv) => kv.Value).First().Key : "-");
-            string value3 = ((dictionary3.Count > 0) ? dictionary3.OrderByDescending<KeyValuePair<string, int>, int>((KeyValuePair<string, int> kv) => kv.Value).First().Key : "-");
+            string favoriteMoon = moonVisits.Count > 0 ? moonVisits.OrderByDescending(kv => kv.Value).First().Key : "-";
+            string leastFavoriteMoon = deathMoons.Count > 0 ? deathMoons.OrderByDescending(kv => kv.Value).First().Key : "-";
+            string archNemesis = enemyKills.Count > 0 ? enemyKills.OrderByDescending(kv => kv.Value).First().Key : "-";
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.AppendLine("PROFILE: " + username);
             stringBuilder.AppendLine();
-            stringBuilder.AppendLine($"Days Survived: {num}");
-            stringBuilder.AppendLine($"Best Streak: {num2}");
-            stringBuilder.AppendLine($"Total Deaths: {num4}");
-            stringBuilder.AppendLine("Arch Nemesis: " + value3);
-            stringBuilder.AppendLine($"Highest Quota: ${num3}");
-            stringBuilder.AppendLine($"Total Scrap Collected: ${num5}");
-            stringBuilder.AppendLine($"Solo Daily Average: ${num12}");
-            stringBuilder.AppendLine("Favorite Moon: " + value);
-            stringBuilder.AppendLine("Least Favorite Moon: " + value2);
-            stringBuilder.AppendLine("Moon Time: " + FormatDuration(num11));
-            stringBuilder.AppendLine($"Total Steps: {num8}");
-            stringBuilder.AppendLine($"Total Jumps: {num9}");
-            stringBuilder.AppendLine($"Total Damage Taken: {num10}");
+            stringBuilder.AppendLine($"Days Survived: {daysSurvived}");
+            stringBuilder.AppendLine($"Best Streak: {maxStreak}");
+            stringBuilder.AppendLine($"Total Deaths: {totalDeaths}");
+            stringBuilder.AppendLine("Arch Nemesis: " + archNemesis);
+            stringBuilder.AppendLine($"Highest Quota: ${highestQuota}");
+            stringBuilder.AppendLine($"Total Scrap Collected: ${totalScrapCollected}");
+            stringBuilder.AppendLine($"Solo Daily Average: ${soloDailyAverage}");
+            stringBuilder.AppendLine("Favorite Moon: " + favoriteMoon);
+            stringBuilder.AppendLine("Least Favorite Moon: " + leastFavoriteMoon);
+            stringBuilder.AppendLine("Moon Time: " + FormatDuration(moonTimeSeconds));
+            stringBuilder.AppendLine($"Total Steps: {totalSteps}");
+            stringBuilder.AppendLine($"Total Jumps: {totalJumps}");
+            stringBuilder.AppendLine($"Total Damage Taken: {totalDamageTaken}");
             return stringBuilder.ToString();
         }
 
@@ -448,17 +447,17 @@ namespace LiveStatsMod.Stats
         /// </summary>
         public static string BuildDeathsListText(string username)
         {
-            Dictionary<string, int> dictionary = ES3.Load(Key(username, "DeathReasons"), GlobalFile, new Dictionary<string, int>());
+            Dictionary<string, int> deathReasons = ES3.Load(Key(username, "DeathReasons"), GlobalFile, new Dictionary<string, int>());
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.AppendLine("DEATHS: " + username);
             stringBuilder.AppendLine();
-            if (dictionary.Count == 0)
+            if (deathReasons.Count == 0)
             {
                 stringBuilder.AppendLine("No recorded deaths yet.");
             }
             else
             {
-                foreach (KeyValuePair<string, int> item in dictionary.OrderByDescending<KeyValuePair<string, int>, int>((KeyValuePair<string, int> kv) => kv.Value))
+                foreach (KeyValuePair<string, int> item in deathReasons.OrderByDescending(kv => kv.Value))
                 {
                     stringBuilder.AppendLine($"{item.Key}: {item.Value}");
                 }
@@ -474,7 +473,7 @@ namespace LiveStatsMod.Stats
         private static string FormatDuration(double totalSeconds)
         {
             TimeSpan timeSpan = TimeSpan.FromSeconds(totalSeconds);
-            if (!(timeSpan.TotalHours >= 1.0))
+            if (timeSpan.TotalHours < 1.0)
             {
                 return $"{timeSpan.Minutes}m {timeSpan.Seconds}s";
             }
