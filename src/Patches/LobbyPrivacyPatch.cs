@@ -1,4 +1,5 @@
 using HarmonyLib;
+using LiveStatsMod.Stats;
 using Steamworks.Data;
 
 namespace LiveStatsMod.Patches
@@ -13,8 +14,8 @@ namespace LiveStatsMod.Patches
         static void Postfix(GameNetworkManager __instance, Lobby lobby)
         {
             bool isPublic = __instance.lobbyHostSettings != null && __instance.lobbyHostSettings.isLobbyPublic;
-            // Stored as lobby metadata under the key "LiveStats_Public" with the value "1" or "0".
-            lobby.SetData("LiveStats_Public", isPublic ? "1" : "0");
+            // Stored as lobby metadata under LobbyPrivacy.PublicDataKey with the value "1" or "0".
+            lobby.SetData(LobbyPrivacy.PublicDataKey, isPublic ? "1" : "0");
         }
     }
 }

@@ -38,9 +38,9 @@ namespace LiveStatsMod.Patches
                 return false;
             }
 
-            StartOfRound som = StartOfRound.Instance;
+            StartOfRound playersManager = StartOfRound.Instance;
             // Falls back to a rate of 1 when no round exists, so raw value equals profit.
-            float buyingRate = som != null ? som.companyBuyingRate : 1f;
+            float buyingRate = playersManager != null ? playersManager.companyBuyingRate : 1f;
 
             long raw = RequiredRawScrapValue(target - current, buyingRate);
             __result = MakeNode(
